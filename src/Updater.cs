@@ -21,7 +21,7 @@ public static class Updater
 {
     public const string Repo = "melraren/UFC3ReX";
     public const string ReleasesPage = "https://github.com/" + Repo + "/releases/latest";
-    const string Api = "https://api.github.com/repos/" + Repo + "/releases/latest";
+    static readonly string Api = Environment.GetEnvironmentVariable("UFC3_RELEASES_API") ?? "https://api.github.com/repos/" + Repo + "/releases/latest";
 
     /// <summary>A file that may be overwritten in the game folder: a program file only.</summary>
     public static bool IsProgramFile(string rel)
@@ -183,7 +183,7 @@ public static class Updater
             .FirstOrDefault(e => e.FullName.Replace('\\', '/').EndsWith("ufc3.exe", StringComparison.OrdinalIgnoreCase))
             ?.FullName.Replace('\\', '/')[..^"ufc3.exe".Length]
             ?? throw new InvalidDataException("Not a game zip (no ufc3.exe).");
-        var launcherExe = Environment.ProcessPath ?? "";
+        var launcherExe = typeof(Updater).Assembly.Location;
 
         // 1. Work out which files actually change (size+hash) and whether the
         //    launcher exe itself is among them (it's where we're running from).
