@@ -25,7 +25,7 @@ public static class Music
     public static string Dir()
     {
         string custom = new Toml().Get("ufc3_fighter_music_dir");
-        return string.IsNullOrWhiteSpace(custom) ? Path.Combine(Paths.Mods, "music") : Path.GetFullPath(custom, Paths.Root);
+        return string.IsNullOrWhiteSpace(custom) ? Path.Combine(Paths.Mods, "music") : Path.GetFullPath(Path.Combine(Paths.Root, custom));
     }
     public static string TomlFile(string? dir = null) => Path.Combine(dir ?? Dir(), "fighter_music.toml");
 

@@ -107,8 +107,8 @@ public static class Updater
         using var resp = await http.GetAsync(a.Url, HttpCompletionOption.ResponseHeadersRead, ct);
         resp.EnsureSuccessStatusCode();
         var total = resp.Content.Headers.ContentLength ?? a.Size;
-        await using var src = await resp.Content.ReadAsStreamAsync(ct);
-        await using var dst = File.Create(path + ".part");
+        using var src = await resp.Content.ReadAsStreamAsync(ct);
+        using var dst = File.Create(path + ".part");
         var buf = new byte[65536];
         long done = 0;
         int n;
@@ -183,7 +183,7 @@ public static class Updater
             .FirstOrDefault(e => e.FullName.Replace('\\', '/').EndsWith("ufc3.exe", StringComparison.OrdinalIgnoreCase))
             ?.FullName.Replace('\\', '/')[..^"ufc3.exe".Length]
             ?? throw new InvalidDataException("Not a game zip (no ufc3.exe).");
-        var launcherExe = Environment.ProcessPath ?? "";
+        var launcherExe = typeof(Updater).Assembly.Location;
 
         // 1. Work out which files actually change (size+hash) and whether the
         //    launcher exe itself is among them (it's where we're running from).

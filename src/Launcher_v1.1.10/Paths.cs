@@ -11,7 +11,7 @@ public static class Paths
 {
     /// <summary>The folder the launcher exe is in; ufc3.exe is expected there too.</summary>
     public static readonly string Root =
-        Path.GetDirectoryName(Environment.ProcessPath)
+        Path.GetDirectoryName(typeof(Paths).Assembly.Location)
         ?? AppContext.BaseDirectory;
 
     public static string GameExe => Path.Combine(Root, "ufc3.exe");
@@ -30,7 +30,7 @@ public static class Paths
         try
         {
             var v = new Toml().Get(key);
-            if (!string.IsNullOrWhiteSpace(v)) return Path.GetFullPath(v, Root);
+            if (!string.IsNullOrWhiteSpace(v)) return Path.GetFullPath(Path.Combine(Root, v));
         }
         catch { }
         return fallback;
@@ -48,7 +48,7 @@ public static class Paths
             try
             {
                 var v = new Toml().Get("mods_root");
-                if (!string.IsNullOrWhiteSpace(v)) return Path.GetFullPath(v, Root);
+                if (!string.IsNullOrWhiteSpace(v)) return Path.GetFullPath(Path.Combine(Root, v));
             }
             catch { }
             return Path.Combine(Root, "mods");

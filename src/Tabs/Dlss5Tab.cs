@@ -227,7 +227,7 @@ public class Dlss5Tab : ILauncherTab
         Append("Downloading the DLSS 5 add-on from the latest release...");
         try
         {
-            foreach (var line in await Dlss5.DownloadAddon(null))
+            foreach (var line in await Dlss5.DownloadAddon(null, CancellationToken.None))
                 Append(line);
         }
         catch (Exception e) { Append("Error: " + e.Message); }
@@ -260,8 +260,7 @@ public class Dlss5Tab : ILauncherTab
         using var dlg = new FolderBrowserDialog
         {
             Description = "Folder with your DLSS 5 downloads, unzipped, any layout (ReShade, DLSS5-Feeder, OptiScaler-NR, nvngx dlls, LumeniteFX, reshade-shaders), or this dlss5 folder, or a Rumble Roses dlss5 folder",
-            UseDescriptionForTitle = true,
-            InitialDirectory = Directory.Exists(Dlss5.DefaultSource) ? Dlss5.DefaultSource : Paths.Root,
+            SelectedPath = Directory.Exists(Dlss5.DefaultSource) ? Dlss5.DefaultSource : Paths.Root,
         };
         if (dlg.ShowDialog() != DialogResult.OK) return;
         output.Clear();

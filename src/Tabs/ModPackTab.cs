@@ -111,7 +111,7 @@ public class ModPackTab : ILauncherTab
         if (prev != null && DarkBox.Show(
                 $"\"{prev.Name}\" is installed. It is removed first and replaced by this pack. Continue?",
                 "Undisputed Launcher", MessageBoxButtons.YesNo) != DialogResult.Yes) return;
-        await Run(() => ModPack.Install(zip, Progress));
+        await Run(() => ModPack.Install(zip, Progress, CancellationToken.None));
     }
 
     private async void Uninstall()

@@ -33,7 +33,7 @@ public class PlayTab : ILauncherTab
     {
         root = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Bg };
 
-        header = Ui.Text("", wrap: 560);
+        header = Ui.Text("", wrapTo: 560);
         play = new FlatButton { Kind = BtnKind.Play, Text = "Play", Width = Theme.S(320), Height = Theme.S(82), Margin = new Padding(-Theme.S(7), Theme.S(6), 0, Theme.S(8)) };
         play.Click += (_, _) => Launch();
         dlss = new DarkCheck { Text = "Start with DLSS 5", AutoSize = true };
@@ -45,11 +45,11 @@ public class PlayTab : ILauncherTab
             cfg.Save();
             UpdatePlayText();
         };
-        dlssHint = Ui.Text("", wrap: 560);
-        info = Ui.Text("", wrap: 560);
+        dlssHint = Ui.Text("", wrapTo: 560);
+        info = Ui.Text("", wrapTo: 560);
 
         updRow = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = new Padding(0, Theme.S(8), 0, 0), Visible = false };
-        updText = Ui.Text("", bold: true, wrap: 330);
+        updText = Ui.Text("", bold: true, wrapTo: 330);
         updBtn = Ui.Primary(Ui.AutoBtn("Update", async (_, _) => await RunUpdate()));
         updText.ForeColor = Theme.AccentText;
         updText.Margin = new Padding(0, Theme.S(13), Theme.S(10), 0);
@@ -58,7 +58,7 @@ public class PlayTab : ILauncherTab
             Ui.AutoBtn("What's new", (_, _) => OpenUrl(latest?.Page ?? "https://updates.example/ufc3rex/releases/latest")),
         });
         updBar = new AccentBar { Width = Theme.S(540), Height = Theme.S(14), Maximum = 1000, Visible = false };
-        updInfo = Ui.Text("", wrap: 560);
+        updInfo = Ui.Text("", wrapTo: 560);
         checkUpd = new DarkCheck { Text = "Check for updates when the launcher starts", AutoSize = true };
 
         var stack = Ui.Column();
@@ -81,7 +81,7 @@ public class PlayTab : ILauncherTab
             cfg.Save();
         };
         stack.Controls.Add(Ui.AutoBtn("Check for updates now", async (_, _) => await CheckForUpdates(manual: true)));
-        stack.Controls.Add(Ui.Text("Normal Play uses your settings in ufc3.toml (F4 in game). DLSS 5 runs use the same exe, settings and saves, with Vulkan and the DLSS 5 resolution scale for that run only.", wrap: 560));
+        stack.Controls.Add(Ui.Text("Normal Play uses your settings in ufc3.toml (F4 in game). DLSS 5 runs use the same exe, settings and saves, with Vulkan and the DLSS 5 resolution scale for that run only.", wrapTo: 560));
         root.Controls.Add(stack);
 
         root.Controls.Add(new PlayBanner());

@@ -49,7 +49,7 @@ public static class ShaderCache
         get
         {
             var p = new Toml().Get("ufc3_shader_cache");
-            return Path.GetFullPath(string.IsNullOrWhiteSpace(p) ? "shader_cache.bin" : p, Paths.Root);
+            return Path.GetFullPath(Path.Combine(Paths.Root, string.IsNullOrWhiteSpace(p) ? "shader_cache.bin" : p));
         }
     }
 

@@ -110,7 +110,7 @@ public static class NativeRenderer
         new Thread(() =>
         {
             WaitAndFallBack(game);
-            if (form is not null && form.IsHandleCreated) form.BeginInvoke(Application.Exit);
+            if (form is not null && form.IsHandleCreated) form.BeginInvoke(new MethodInvoker(Application.Exit));
             else Application.Exit();
         })
         { IsBackground = false, Name = "native-wait" }.Start();

@@ -48,7 +48,7 @@ static class Program
                 var cfg = Config.Load();
                 Dlss5.WaitAndKeepSettings(Dlss5.Launch(cfg), started);
             }
-            catch (Exception e) { DarkBox.Show("Could not start with DLSS 5: " + e.Message); }
+            catch (Exception e) { DarkBox.Show("Could not start with DLSS 5: " + e.Message, "Undisputed Launcher"); }
             return;
         }
 
@@ -61,7 +61,7 @@ static class Program
                 if (fallback is not null) NativeRenderer.LaunchEmulated();
                 else NativeRenderer.WaitAndFallBack(NativeRenderer.Launch());
             }
-            catch (Exception e) { DarkBox.Show("Could not start the game: " + e.Message); }
+            catch (Exception e) { DarkBox.Show("Could not start the game: " + e.Message, "Undisputed Launcher"); }
             return;
         }
 

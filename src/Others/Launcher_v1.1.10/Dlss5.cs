@@ -209,7 +209,7 @@ public static class Dlss5
         {
             WaitAndKeepSettings(game, start);
             if (form != null && form.IsHandleCreated)
-                form.BeginInvoke(Application.Exit);
+                form.BeginInvoke(new MethodInvoker(Application.Exit));
             else
                 Application.Exit();
         })
