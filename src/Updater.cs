@@ -107,8 +107,8 @@ public static class Updater
         using var resp = await http.GetAsync(a.Url, HttpCompletionOption.ResponseHeadersRead, ct);
         resp.EnsureSuccessStatusCode();
         var total = resp.Content.Headers.ContentLength ?? a.Size;
-        await using var src = await resp.Content.ReadAsStreamAsync(ct);
-        await using var dst = File.Create(path + ".part");
+        using var src = await resp.Content.ReadAsStreamAsync(ct);
+        using var dst = File.Create(path + ".part");
         var buf = new byte[65536];
         long done = 0;
         int n;
