@@ -4,56 +4,69 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
+using UFC3Launcher.Tabs;
 
 namespace Launcher.Tests;
+
+/// <summary>releases-server.exe serving the files of a folder as release v1.2.0, ended on Dispose.</summary>
+sealed class ReleasesServer : IDisposable
+{
+    readonly Process p;
+
+    public ReleasesServer(string exe, string dir, int port)
+    {
+        p = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" \"{dir}\" {port} v1.2.0")
+            { UseShellExecute = false, RedirectStandardOutput = true })!;
+        Assert.StartsWith("listening on", p.StandardOutput.ReadLine());
+    }
+
+    public static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
+    public void Dispose()
+    {
+        p.Kill();
+        p.WaitForExit();
+        p.Dispose();
+    }
+}
 
 /// <summary>The updater's command-line jobs, against releases-server.exe where they ask for the latest release.</summary>
 public class UpdaterTests
 {
     const string Tag = "v1.2.0";
 
-    /// <summary>releases-server.exe of the play folder serving the files of dir as release Tag on a free port.</summary>
-    sealed class Server : IDisposable
+    /// <summary>The stand-in server on a free port serving play's release/ folder, and the setting that points at it.</summary>
+    static ReleasesServer Serve(PlayFolder play, out Dictionary<string, string> env)
     {
-        readonly Process p;
-
-        public Dictionary<string, string> Env { get; }
-
-        public Server(PlayFolder play, string dir)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            p = Process.Start(new ProcessStartInfo("mono", $"\"{play["releases-server.exe"]}\" \"{dir}\" {port} {Tag}")
-                { UseShellExecute = false, RedirectStandardOutput = true })!;
-            Assert.StartsWith("listening on", p.StandardOutput.ReadLine());
-            Env = new() { ["UFC3_RELEASES_API"] = $"http://127.0.0.1:{port}/repos/melraren/UFC3ReX/releases/latest" };
-        }
-
-        public void Dispose()
-        {
-            p.Kill();
-            p.WaitForExit();
-            p.Dispose();
-        }
+        var port = ReleasesServer.FreePort();
+        env = new() { ["UFC3_RELEASES_API"] = $"http://127.0.0.1:{port}/repos/melraren/UFC3ReX/releases/latest" };
+        return new ReleasesServer(play["releases-server.exe"], play["release"], port);
     }
 
-    /// <summary>Writes UFC3-Recomp-1.2.0.zip into dir, these files under its top folder as a release has them.</summary>
-    static string GameZip(string dir, params (string Rel, byte[] Data)[] files)
+    /// <summary>Writes dir/NAME.zip holding these files under its top folder NAME, as a release has them.</summary>
+    internal static string Zip(string dir, string name, params (string Rel, byte[] Data)[] files)
     {
         Directory.CreateDirectory(dir);
-        var path = Path.Combine(dir, "UFC3-Recomp-1.2.0.zip");
+        var path = Path.Combine(dir, name + ".zip");
         using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
         foreach (var (rel, data) in files)
         {
-            using var s = zip.CreateEntry("UFC3-Recomp-1.2.0/" + rel).Open();
+            using var s = zip.CreateEntry(name + "/" + rel).Open();
             s.Write(data, 0, data.Length);
         }
         return path;
     }
 
-    static byte[] B(string s) => Encoding.UTF8.GetBytes(s);
+    static string GameZip(string dir, params (string Rel, byte[] Data)[] files) => Zip(dir, "UFC3-Recomp-1.2.0", files);
+
+    internal static byte[] B(string s) => Encoding.UTF8.GetBytes(s);
 
     static string Sha(string file) => Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(file))).ToLowerInvariant();
 
@@ -65,9 +78,9 @@ public class UpdaterTests
         using var play = new PlayFolder();
         play.Write("ufc3.exe", "old");
         GameZip(play["release"], ("ufc3.exe", B("new")));
-        using var server = new Server(play, play["release"]);
+        using var server = Serve(play, out var env);
 
-        Assert.Equal(0, play.Run(new[] { "--update", "--check-only" }, server.Env));
+        Assert.Equal(0, play.Run(new[] { "--update", "--check-only" }, env));
         Assert.Contains("latest v1.2.0", Log(play));
         Assert.Contains("Update available v1.2.0", Log(play));
         Assert.Equal("old", File.ReadAllText(play["ufc3.exe"]));
@@ -82,9 +95,9 @@ public class UpdaterTests
         // The launcher with one byte more: the same file version, so it is replaced.
         var launcher = File.ReadAllBytes(play["UFC3 Launcher.exe"]).Concat(new byte[] { 0 }).ToArray();
         GameZip(play["release"], ("ufc3.exe", B("new")), ("ufc3.toml", B("theirs")), ("UFC3 Launcher.exe", launcher));
-        using var server = new Server(play, play["release"]);
+        using var server = Serve(play, out var env);
 
-        Assert.Equal(0, play.Run(new[] { "--update" }, server.Env));
+        Assert.Equal(0, play.Run(new[] { "--update" }, env));
         Assert.Contains("downloaded + SHA-256 ok", Log(play));
         Assert.Contains("launcher replaced: restart needed", Log(play));
         Assert.Equal("new", File.ReadAllText(play["ufc3.exe"]));
@@ -102,9 +115,9 @@ public class UpdaterTests
         play.Write("version.txt", "1.2.0");
         play.Write("ufc3.exe", "old");
         GameZip(play["release"], ("ufc3.exe", B("new")));
-        using var server = new Server(play, play["release"]);
+        using var server = Serve(play, out var env);
 
-        Assert.Equal(0, play.Run(new[] { "--update", "--force" }, server.Env));
+        Assert.Equal(0, play.Run(new[] { "--update", "--force" }, env));
         Assert.Contains("Up to date", Log(play));
         Assert.Equal("new", File.ReadAllText(play["ufc3.exe"]));
     }
@@ -160,5 +173,70 @@ public class UpdaterTests
         Assert.Contains("(old files restored)", Log(play));
         Assert.Equal("old", File.ReadAllText(play["ufc3.exe"]));
         Assert.False(File.Exists(play["version.txt"]));
+    }
+}
+
+/// <summary>The Play tab's update check and Update, and the DLSS 5 tab's Download add-on, against releases-server.exe.</summary>
+public class UpdateWindowTests : WindowTest, IDisposable
+{
+    readonly string release = Path.Combine(Path.GetTempPath(), "ufc3-release-" + Guid.NewGuid().ToString("N")[..8]);
+    readonly byte[]? game = File.Exists(Path.Combine(Root, "ufc3.exe")) ? File.ReadAllBytes(Path.Combine(Root, "ufc3.exe")) : null;
+    ReleasesServer? server;
+
+    void Serve() => server = new ReleasesServer(Path.Combine(Root, "releases-server.exe"), release, ReleasesPort);
+
+    static bool Shows<T>(Control view, string text) where T : Control => All(view).OfType<T>().Any(c => c.Text.Contains(text));
+
+    [Fact]
+    public void CheckAtStartNamesTheUpdateInTheTitle()
+    {
+        Write("ufc3.exe", "old");
+        UpdaterTests.Zip(release, "UFC3-Recomp-1.2.0", ("ufc3.exe", UpdaterTests.B("new")));
+        Serve();
+        var form = Open();
+        Assert.True(Until(() => form.Text.Contains("(update available: v1.2.0, see Play)")));
+    }
+
+    [Fact]
+    public void CheckNowThenUpdateReplacesTheGame()
+    {
+        Write("ufc3.exe", "old");
+        Write("launcher.json", "{ \"CheckForUpdates\": false }");
+        UpdaterTests.Zip(release, "UFC3-Recomp-1.2.0", ("ufc3.exe", UpdaterTests.B("new")));
+        Serve();
+        var tab = Show<PlayTab>();
+        Find<FlatButton>(tab.View, "Check for updates now").PerformClick();
+        Assert.True(Until(() => Shows<Label>(tab.View, "Update available: v1.2.0 (you have v1.1.10)")));
+
+        Answer(DialogResult.OK);
+        Find<FlatButton>(tab.View, "Update").PerformClick();
+        Assert.True(Until(() => Shows<Label>(tab.View, "Updated to v1.2.0: 1 files")));
+        Assert.Equal("new", Read("ufc3.exe"));
+        Assert.Equal("1.2.0", Read("version.txt").Trim());
+    }
+
+    [Fact]
+    public void DownloadAddonInstallsItsDlss5Folder()
+    {
+        UpdaterTests.Zip(release, "UFC3-DLSS5-Addon-1.2.0", ("dlss5/align-dlss5-panel.ps1", UpdaterTests.B("# align")),
+            ("dlss5/templates/ReShadePreset.ini", UpdaterTests.B("[preset]")));
+        Serve();
+        var tab = Show<Dlss5Tab>();
+        Find<FlatButton>(tab.View, "Download add-on").PerformClick();
+        Assert.True(Until(() => Shows<TextBox>(tab.View, "DLSS 5 add-on installed")));
+        Assert.Equal("# align", Read("dlss5/align-dlss5-panel.ps1"));
+        Assert.Equal("[preset]", Read("dlss5/templates/ReShadePreset.ini"));
+        Assert.False(Directory.Exists(Path.Combine(Root, "update-download")));
+    }
+
+    public new void Dispose()
+    {
+        server?.Dispose();
+        base.Dispose();
+        // The build folder is every window test's play folder: its game stand-in goes back as it was.
+        var exe = Path.Combine(Root, "ufc3.exe");
+        if (game != null) File.WriteAllBytes(exe, game);
+        else File.Delete(exe);
+        Directory.Delete(release, true);
     }
 }

@@ -20,10 +20,13 @@ public abstract class WindowTest : IDisposable
         "shader_cache_linked.bin", "shader_cache.stamp",
     ];
 
+    /// <summary>The launcher reads its releases address once, so one port serves the whole run.</summary>
+    protected static readonly int ReleasesPort = ReleasesServer.FreePort();
+
     protected WindowTest()
     {
-        // The update check at start goes nowhere: nothing listens on the discard port.
-        Environment.SetEnvironmentVariable("UFC3_RELEASES_API", "http://127.0.0.1:9/latest");
+        // The update check at start goes nowhere unless a test starts releases-server.exe there.
+        Environment.SetEnvironmentVariable("UFC3_RELEASES_API", $"http://127.0.0.1:{ReleasesPort}/releases/latest");
         Clean();
     }
 
