@@ -98,7 +98,7 @@ public class SetupTests
         //a complete file stays as it is, a short one is copied again
         var old = new DateTime(2001, 1, 1, 0, 0, 0, DateTimeKind.Utc);
         File.SetLastWriteTimeUtc(play["assets/default.xex"], old);
-        File.WriteAllBytes(play["assets/data/a.bin"], ABin[..100]);
+        File.WriteAllBytes(play["assets/data/a.bin"], ABin.Take(100).ToArray());
         Assert.Equal(0, play.Run("--setup-iso", iso));
         Assert.Equal(old, File.GetLastWriteTimeUtc(play["assets/default.xex"]));
         Assert.Equal(ABin, File.ReadAllBytes(play["assets/data/a.bin"]));
