@@ -19,7 +19,7 @@ public static class Setup
 
     private static readonly byte[] Magic = Encoding.ASCII.GetBytes("MICROSOFT*XBOX*MEDIA");
 
-    /// <summary>One entry of the disc: its path under the partition, data and size.</summary>
+    /// <summary>A file or folder of the disc: its path, data offset in the partition and size.</summary>
     private record Entry(string Rel, bool IsDir, long Start, long Size);
 
     private static uint LE32(byte[] b, int o) => BitConverter.ToUInt32(b, o);
@@ -59,6 +59,7 @@ public static class Setup
         files = files.OrderBy(e => e == xex).ToList();
         long total = files.Sum(e => e.IsDir ? 0 : e.Size), done = 0;
         var buf = new byte[1 << 20];
+        Directory.CreateDirectory(dest);
         foreach (var e in files)
         {
             ct.ThrowIfCancellationRequested();
@@ -92,10 +93,9 @@ public static class Setup
             }
             File.Move(temp, target, true);
         }
-        progress.Report(("", 1));
     }
 
-    /// <summary>Adds the entries of the directory tree at <paramref name="sector"/> to <paramref name="list"/>, sub-directories after their own entry.</summary>
+    /// <summary>Adds the directory tree at <paramref name="sector"/> to <paramref name="list"/>, each folder ahead of its entries.</summary>
     private static void ReadDir(FileStream f, long part, uint sector, uint size, string rel, List<Entry> list)
     {
         if (size == 0) return;
@@ -105,10 +105,10 @@ public static class Setup
         while (todo.Count > 0)
         {
             int o = todo.Pop();
-            if (o + 14 > d.Length || BitConverter.ToUInt16(d, o) == 0xFFFF) continue; //padding: an empty directory
+            if (o + 14 > d.Length || BitConverter.ToUInt16(d, o) == 0xFFFF) continue; // padding: an empty directory
             int left = BitConverter.ToUInt16(d, o), right = BitConverter.ToUInt16(d, o + 2);
             var name = Encoding.ASCII.GetString(d, o + 14, d[o + 13]);
-            //each name has to stay one name inside its folder
+            // each name has to stay one name inside its folder
             if (name is "" or "." or ".." || name.IndexOfAny(['/', '\\', ':']) >= 0)
                 throw new InvalidDataException("unsafe path in the disc image: " + name);
             var e = new Entry(rel.Length == 0 ? name : Path.Combine(rel, name), (d[o + 12] & 0x10) != 0,
@@ -174,7 +174,7 @@ public static class Setup
                 }
                 var to = Path.Combine(userData, "0000000000000000", pkg.TitleId.ToString("X8"), pkg.ContentType.ToString("X8"), name);
                 var (files, _) = pkg.Extract(to, ct);
-                log.Add($"{name}: {(pkg.Title.Length > 0 ? pkg.Title : "DLC")}, {files} files unpacked");
+                log.Add($"{name}: unpacked ({files} file{(files == 1 ? "" : "s")}) {pkg.Title}".TrimEnd());
                 count++;
             }
             catch (Exception e) when (e is InvalidDataException or EndOfStreamException)
@@ -205,7 +205,6 @@ public static class Setup
                 finally { File.Delete(temp); }
             }
         }
-        progress.Report(("", 1));
         log.Add($"{count} DLC package{(count == 1 ? "" : "s")} unpacked into {userData}");
         return log;
     }
