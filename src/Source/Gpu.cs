@@ -39,7 +39,7 @@ public static class Gpu
     private delegate uint ReleaseFn(nint self);
 
     private static T Method<T>(nint obj, int slot) where T : Delegate =>
-        Marshal.GetDelegateForFunctionPointer<T>(Marshal.ReadIntPtr(Marshal.ReadIntPtr(obj), slot * nint.Size));
+        Marshal.GetDelegateForFunctionPointer<T>(Marshal.ReadIntPtr(Marshal.ReadIntPtr(obj), slot * IntPtr.Size));
 
     /// <summary> Real adapter names in enumeration order, software and remote ones dropped. </summary>
     public static List<string> AdapterNames()
