@@ -2,7 +2,9 @@
  * GetWindowRect, ShowWindow and RedrawWindow, on the X11 windows that Mono's Windows Forms
  * makes (a Form's Handle is an X window id).
  * A window Shots draws lies off-screen, where X keeps none of its pixels; the Composite
- * extension redirects it into a pixmap of its own, whose pixels PrintWindow then reads. */
+ * extension redirects it into a pixmap of its own, whose pixels PrintWindow then reads.
+ * ShowWindow goes through Mono's Windows Forms itself (the embedding API of the mono process
+ * that loads this library), as only it can mark a window shown. */
 #include <X11/Xlib.h>
 #include <X11/Xutil.h>
 #include <X11/extensions/Xcomposite.h>
