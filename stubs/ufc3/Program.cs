@@ -44,7 +44,8 @@ static class Program
     /// <summary>
     /// Mono names a process after the binary it runs (/proc/PID/exe: "mono-sgen"; a PR_SET_NAME
     /// rename is not looked at), and the launcher finds the game by the name "ufc3". So the
-    /// stand-in starts over, in the same process, under a copy of mono named ufc3.
+    /// stand-in starts over, in the same process, under a copy of mono named ufc3. Other
+    /// processes then see "ufc3"; the mono process that started it keeps the name it started.
     /// </summary>
     static void RunAsUfc3(string[] args)
     {
