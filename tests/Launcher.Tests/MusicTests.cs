@@ -8,7 +8,8 @@ public class MusicTests
     public void SelfTestPasses()
     {
         using var play = new PlayFolder();
-        int code = play.Run("--music-selftest");
+        // under Mono its 80 s test tone alone takes over a minute to write (a flush per byte)
+        int code = play.Run(new[] { "--music-selftest" }, null, 240_000);
         var log = File.Exists(play["music-selftest-log.txt"]) ? File.ReadAllText(play["music-selftest-log.txt"]) : "(no log)";
         Assert.True(code == 0 && log.TrimEnd().EndsWith("ALL PASS"), $"exit {code}\n{log}");
     }
