@@ -3,7 +3,7 @@ using System.Diagnostics;
 
 namespace NAudio.Wave;
 
-/// <summary>Runs ffmpeg once and fails with its own first error line when it fails.</summary>
+/// <summary>Runs ffmpeg once and fails with its own last error line (the verdict on the file) when it fails.</summary>
 static class Ffmpeg
 {
     /// <summary>Runs ffmpeg with these arguments; feed, when given, writes its standard input.</summary>
@@ -28,7 +28,7 @@ static class Ffmpeg
         if (p.ExitCode != 0)
         {
             var lines = err.Result.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
-            throw new InvalidDataException(lines.Length > 0 ? lines[0].Trim() : "ffmpeg failed (" + p.ExitCode + ")");
+            throw new InvalidDataException(lines.Length > 0 ? lines[^1].Trim() : "ffmpeg failed (" + p.ExitCode + ")");
         }
     }
 

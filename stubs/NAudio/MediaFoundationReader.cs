@@ -15,8 +15,8 @@ public sealed class MediaFoundationReader : WaveStream
     {
         try
         {
-            // the first audio stream only: a cover picture or video is no sound
-            Ffmpeg.Run("-i " + Ffmpeg.Quote(file) + " -map 0:a:0 -c:a pcm_s16le -f wav " + Ffmpeg.Quote(temp));
+            // sound only: a cover picture is no song, and a file with no sound fails ("does not contain any stream")
+            Ffmpeg.Run("-i " + Ffmpeg.Quote(file) + " -vn -sn -dn -c:a pcm_s16le -f wav " + Ffmpeg.Quote(temp));
             wav = new WaveFileReader(temp);
             // ffmpeg marks more than two channels as "extensible"; the bytes are plain 16-bit PCM all the same
             format = new WaveFormat(wav.WaveFormat.SampleRate, 16, wav.WaveFormat.Channels);
