@@ -12,8 +12,8 @@ public class MusicTabTests : WindowTest
     MusicTab Open(string song)
     {
         Write("assets/default.xex", "XEX2");
-        Write("assets/fighters/PlayerParam7.bin", "");
-        Write("assets/fighters/fighters_EN.toml", "7 = \"Test Fighter\"\n");
+        Write("assets/data/PlayerParam7.bin", "");
+        Write("assets/data/fighters_EN.toml", "7 = \"Test Fighter\"\n");
         Write(Toml, "[fighters]\n5 = \"hand.mp3\"  # by hand\n");
         var tab = Show<MusicTab>();
         All(tab.View).OfType<DarkList>().Single().SelectedIndex = 0;
