@@ -28,12 +28,25 @@ public class FlatButton : Button
         set
         {
             kind = value;
-            BackColor = value == BtnKind.Default ? Theme.Surface : Theme.AccentText;
-            ForeColor = value == BtnKind.Default ? Theme.Ink : Color.White;
-            FlatAppearance.BorderSize = value == BtnKind.Default ? 1 : 0;
+            Colour();
             FlatAppearance.BorderColor = Color.FromArgb(70, 70, 80);
             Font = value == BtnKind.Play ? Theme.Font(20, true) : value == BtnKind.Accent ? Theme.Font(9.5f, true) : Theme.Body;
         }
+    }
+
+    /// <summary>Only an enabled button wears the accent: a red one that can't be pressed looks pressable.</summary>
+    void Colour()
+    {
+        var plain = kind == BtnKind.Default || !Enabled;
+        BackColor = plain ? Theme.Surface : Theme.AccentText;
+        ForeColor = plain ? Theme.Ink : Color.White;
+        FlatAppearance.BorderSize = plain ? 1 : 0;
+    }
+
+    protected override void OnEnabledChanged(EventArgs e)
+    {
+        Colour();
+        base.OnEnabledChanged(e);
     }
 }
 
