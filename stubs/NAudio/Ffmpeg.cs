@@ -3,7 +3,7 @@ using System.Diagnostics;
 
 namespace NAudio.Wave;
 
-/// <summary>Runs ffmpeg once and fails with its own last word when it fails.</summary>
+/// <summary>Runs ffmpeg once and fails with its own last error line (the verdict on the file) when it fails.</summary>
 static class Ffmpeg
 {
     /// <summary>Runs ffmpeg with these arguments; feed, when given, writes its standard input.</summary>
