@@ -1,4 +1,4 @@
-using UFC3Launcher;
+using UFC3Launcher.Tabs;
 
 namespace Launcher.Tests;
 
@@ -18,28 +18,25 @@ public class RosterTests
         Assert.Equal(new[] { "Fighter 50\t50", "Mod Guy\t700", "Randy Couture\t12", "Randy Couture (Classic)\t141", "Randy Couture (PRIDE)\t312" },
             File.ReadAllLines(play["music-slots.txt"]));
     }
+}
 
-    /// <summary>An installed DLC's number joins the disc fighter of the same name, named from the table of the language asked.</summary>
+public class RosterWindowTests : WindowTest
+{
+    /// <summary>The Music tab's list: an installed DLC's number is a row of the disc fighter of its name, found by name or number.</summary>
     [Fact]
-    public void DlcJoinsTheDiscFighterByName()
+    public void MusicTabListsTheDlcOfTheDiscFighterAndFindsIt()
     {
-        var root = Path.Combine(Path.GetTempPath(), "ufc3-roster-" + Guid.NewGuid().ToString("N")[..8]);
-        var dlc = Path.Combine(root, "userdata", "0000000000000000", "5451087D", "00000002", "pack");
-        try
-        {
-            Directory.CreateDirectory(Path.Combine(root, "assets"));
-            Directory.CreateDirectory(dlc);
-            File.WriteAllText(Path.Combine(root, "assets", "PlayerParam12.bin"), "");
-            File.WriteAllText(Path.Combine(root, "assets", "fighters_EN.toml"), "12 = \"Wrong\"\n");
-            File.WriteAllText(Path.Combine(root, "assets", "fighters_FR.toml"), "12 = \"Randy Couture\"\n");
-            File.WriteAllText(Path.Combine(dlc, "PlayerParamDLC1005.bin"), "");
-            File.WriteAllText(Path.Combine(dlc, "fighters_FR.toml"), "1005 = \"Randy Couture\"\n");
+        Write("assets/default.xex", "XEX2");
+        Write("assets/data/PlayerParam12.bin", "");
+        Write("assets/data/fighters_EN.toml", "12 = \"Randy Couture\"\n");
+        const string dlc = "userdata/0000000000000000/5451087D/00000002/pack/";
+        Write(dlc + "PlayerParamDLC1005.bin", "");
+        Write(dlc + "fighters_EN.toml", "1005 = \"Randy Couture\"\n");
 
-            var f = Assert.Single(Roster.Load(Path.Combine(root, "assets"), Path.Combine(root, "mods"), "FR", Path.Combine(root, "userdata")));
-            Assert.Equal("Randy Couture", f.Name);
-            Assert.Equal(new[] { 12, 1005 }, f.Ids);
-            Assert.Equal(new[] { 1005 }, f.DlcIds);
-        }
-        finally { Directory.Delete(root, true); }
+        var tab = Show<MusicTab>();
+        var list = All(tab.View).OfType<DarkList>().Single();
+        Assert.Equal(["Randy Couture", "Randy Couture (DLC)"], list.Items.Cast<object>().Select(r => r.ToString()));
+        All(tab.View).OfType<TextBox>().First().Text = "1005";
+        Assert.Equal(["Randy Couture (DLC)"], list.Items.Cast<object>().Select(r => r.ToString()));
     }
 }
