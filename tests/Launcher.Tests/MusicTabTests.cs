@@ -26,6 +26,9 @@ public class MusicTabTests : WindowTest
     /// <summary>Answers the next file dialog with this file.</summary>
     static void PickFile(string path)
     {
+        // Mono's dialog opens in the folder it used last; when that is gone it falls back to the
+        // desktop folder, and when that is missing too it stops on a message box of its own
+        Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
         var timer = new System.Windows.Forms.Timer { Interval = 100 };
         timer.Tick += (_, _) =>
         {
