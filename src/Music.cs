@@ -452,7 +452,7 @@ public static class Music
                 }
             long toneBytes = new FileInfo(tone).Length;
 
-            string mods = Path.Combine(Paths.Mods, "music");
+            string mods = Path.Combine(dir, "music");   // its own: the user's fighter_music.toml stays untouched
             Directory.CreateDirectory(mods);
             string toml = TomlFile(mods);
             File.WriteAllLines(toml, new[]
@@ -510,7 +510,8 @@ public static class Music
             Check("remove: entry and m4a gone, rest kept", !m.Tracks.ContainsKey(7) && !File.Exists(outPath) && m.Tracks.GetValueOrDefault(5) == "hand.mp3" && m.Tracks[22] == "spider.mp3");
             Check("original still there after remove", File.Exists(tone));
 
-            Check("ufc3_fighter_music switched on", EnableInGame() && new Toml().GetBool("ufc3_fighter_music", false));
+            EnableInGame();   // false when it was already on
+            Check("ufc3_fighter_music switched on", new Toml().GetBool("ufc3_fighter_music", false));
 
             // real roster, and DLC fighter ids against the installed DLC
             if (Paths.AssetsReady)

@@ -246,6 +246,7 @@ public static class Updater
         }
         catch (Exception ex)
         {
+            var restored = true;
             res.Log.Add("ERROR: " + ex.Message + " - restoring the old files");
             // Restore in reverse order: remove anything that landed, put the old file back.
             for (int i = done.Count - 1; i >= 0; i--)
@@ -253,11 +254,12 @@ public static class Updater
                 var (dst, bak) = done[i];
                 try { if (File.Exists(dst + ".new")) File.Delete(dst + ".new"); } catch { }
                 try { if (File.Exists(dst)) File.Delete(dst); } catch { }
-                try { if (bak != null && File.Exists(bak)) File.Move(bak, dst); } catch { }
+                try { if (bak != null && File.Exists(bak)) File.Move(bak, dst); }
+                catch (Exception rex) { restored = false; res.Log.Add("NOT RESTORED: " + dst + " (" + rex.Message + "), the old file is " + bak); }
             }
             res.RestartExe = null;
             File.WriteAllLines(Path.Combine(backup, "update-log.txt"), res.Log);
-            throw new IOException(ex.Message + " (old files restored)", ex);
+            throw new IOException(ex.Message + (restored ? " (old files restored)" : " (some old files could not be restored: see update-log.txt in " + backup + ")"), ex);
         }
 
         res.Replaced = update.Count;

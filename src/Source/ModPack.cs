@@ -88,7 +88,7 @@ public static class ModPack
         if (parts.Any(s => s == "." || s == ""))
             throw new InvalidDataException($"Unsafe path in the pack: {entryName}");
         var full = Path.GetFullPath(Path.Combine(Paths.Mods, rel));
-        if (!full.StartsWith(Path.GetFullPath(Paths.Mods) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+        if (!full.StartsWith(Path.GetFullPath(Paths.Mods).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException($"Unsafe path in the pack: {entryName}");
         // Never our own internals.
         if (parts[0].Equals(BackupName, StringComparison.OrdinalIgnoreCase)
@@ -199,9 +199,10 @@ public static class ModPack
     {
         var rec = Installed() ?? throw new InvalidOperationException("No mod pack is installed.");
         int i = 0;
-        foreach (var rel0 in rec.Files)
+        var all = rec.Files.Union(rec.Backed).ToList();   // a backed-up file whose extraction failed is in Backed only
+        foreach (var rel0 in all)
         {
-            progress("Removing " + rel0, rec.Files.Count == 0 ? 0 : (double)i++ / rec.Files.Count);
+            progress("Removing " + rel0, all.Count == 0 ? 0 : (double)i++ / all.Count);
             var rel = SafeRel("mods/" + rel0) ?? throw new InvalidDataException("bad record");
             var target = Path.Combine(Paths.Mods, rel);
             if (File.Exists(target)) File.Delete(target);

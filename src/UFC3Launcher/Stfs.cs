@@ -92,9 +92,9 @@ public class Stfs : IDisposable
         int Parent, long Size);
 
     /// <summary>The file table: <c>ftCount</c> blocks holding 0x40-byte entries.</summary>
-    private List<Ent> Entries()
+    private List<Ent?> Entries()
     {
-        var ents = new List<Ent>();
+        var ents = new List<Ent?>();
         int block = ftBlock;
         for (int b = 0; b < ftCount; b++)
         {
@@ -103,7 +103,7 @@ public class Stfs : IDisposable
             {
                 int flags = data[off + 0x28];
                 int nameLen = flags & 0x3F;
-                if (nameLen == 0) continue;
+                if (nameLen == 0) { ents.Add(null); continue; }   // an empty slot keeps its index: parents are indices
                 ents.Add(new(Encoding.ASCII.GetString(data, off, nameLen),
                     (flags & 0x40) != 0, (flags & 0x80) != 0,
                     I24(data, off + 0x29), I24(data, off + 0x2F),
@@ -127,12 +127,12 @@ public class Stfs : IDisposable
             {
                 if (guard++ > 1000 || i >= ents.Count)
                     throw new InvalidDataException("bad STFS directory");
-                var e = ents[i];
+                var e = ents[i] ?? throw new InvalidDataException("bad STFS directory");
                 //each name has to stay one name inside its parent
                 if (e.Name is "." or ".." || e.Name.Contains('/') || e.Name.Contains('\\') || e.Name.Contains(':'))
                     throw new InvalidDataException("unsafe path in package");
                 parts.Add(e.Name);
-                i = ents[i].Parent;
+                i = e.Parent;
             }
             parts.Reverse();
             return Path.Combine(parts.ToArray());
@@ -144,9 +144,9 @@ public class Stfs : IDisposable
         for (int I = 0; I < ents.Count; I++)
         {
             ct.ThrowIfCancellationRequested();
-            var e = ents[I];
+            if (ents[I] is not { } e) continue;
             var target = Path.GetFullPath(Path.Combine(root, Rel(I)));
-            if (!target.StartsWith(root + Path.DirectorySeparatorChar))
+            if (!target.StartsWith(root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar))
                 throw new InvalidDataException("unsafe path in package");
             if (e.IsDir)
             {

@@ -12,7 +12,7 @@ public class Dlss5Tests : WindowTest
     static readonly string[] LooseFiles =
     [
         "ReShade64.dll", "ReShade64.json", "feeder/dlss5-feed-helper.addon64", "feeder/dlss5-feed-host64.exe",
-        "opti/OptiScaler.dll", "nvngx_dlss.dll", "nvngx_dlssnr.dll", "Shaders/DLSS5_Feed.fx", "Shaders/lumenite_Kernel.fx",
+        "opti/OptiScaler.dll", "nvngx_dlss.dll", "nvngx_dlssnr.dll", "Shaders/DLSS5_Feed.fx", "LumeniteFX/lumenite_Kernel.fx",
         "Shaders/ReShade.fxh", "Shaders/Other.fx",
     ];
 

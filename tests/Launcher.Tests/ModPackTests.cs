@@ -34,6 +34,24 @@ public class ModPackTests
         Assert.Contains("Uninstalled \"Blood\": 2 files removed.", File.ReadAllText(play["modpack-cli-log.txt"]));
     }
 
+    [Fact]
+    public void UninstallPutsBackWhatAFailedInstallMovedAside()
+    {
+        using var play = new PlayFolder();
+        play.Write("mods/pac/fighter.pac", "the user's own");
+        var zip = Pack(play.Root, "pack.zip", "{\"name\":\"Blood\",\"game\":\"UFC3\"}", "mods/pac/fighter.pac");
+        // damage the entry's data: a deflate block of the reserved type
+        var bytes = File.ReadAllBytes(zip);
+        var name = System.Text.Encoding.ASCII.GetBytes("mods/pac/fighter.pac");
+        var at = bytes.AsSpan().IndexOf(name);
+        bytes[at + name.Length + BitConverter.ToUInt16(bytes, at - 2)] = 0xFF;
+        File.WriteAllBytes(zip, bytes);
+
+        Assert.Equal(1, play.Run("--modpack-install", zip));
+        Assert.Equal(0, play.Run("--modpack-uninstall", "x"));
+        Assert.Equal("the user's own", File.ReadAllText(play["mods/pac/fighter.pac"]));
+    }
+
     [Theory]
     [InlineData("{\"name\":\"X\",\"game\":\"UFC4\"}", "mods/a.bin", "not UFC 3")]
     [InlineData("{\"name\":\"X\",\"game\":\"UFC3\"}", "mods/../escape.bin", "Unsafe path")]

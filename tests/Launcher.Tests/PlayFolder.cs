@@ -4,14 +4,15 @@ namespace Launcher.Tests;
 
 /// <summary>
 /// A play folder of its own for one test: the launcher's build output (with the stand-ins of
-/// stubs/) copied into a new temporary folder, run there under mono as its users start it.
+/// stubs/) copied into a new temporary folder, run there under mono as its users start it. The
+/// folder's name is not all ASCII, as a user's may not be.
 /// </summary>
 public sealed class PlayFolder : IDisposable
 {
     /// <summary>The launcher's build output: src/bin/CONFIG beside this test build's CONFIG.</summary>
     public static readonly string Build = FindBuild();
 
-    public string Root { get; } = Path.Combine(Path.GetTempPath(), "ufc3-test-" + Guid.NewGuid().ToString("N")[..8]);
+    public string Root { get; } = Path.Combine(Path.GetTempPath(), "ufc3-tëst-" + Guid.NewGuid().ToString("N")[..8]);
 
     public PlayFolder()
     {

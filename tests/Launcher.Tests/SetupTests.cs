@@ -124,12 +124,23 @@ public class SetupTests
         File.WriteAllBytes(play["dlc/pack1"], Package(Ufc3, "PlayerParamDLC01.bin", "fighter"));
         File.WriteAllBytes(play["dlc/more/other"], Package(0x4D5307E6, "PlayerParamDLC01.bin", "x"));
         play.Write("dlc/readme.txt", "not a package");
+        // a file table with an empty slot 0, a folder in slot 1 and its file in slot 2
+        var gap = Package(Ufc3, "PlayerParamDLC01.bin", "in a folder");
+        gap.AsSpan(0x2000, 0x40).CopyTo(gap.AsSpan(0x2080));
+        Array.Clear(gap, 0x2000, 0x40);
+        Encoding.ASCII.GetBytes("data").CopyTo(gap, 0x2040);
+        gap[0x2068] = 0x80 | 4;
+        gap[0x2072] = gap[0x2073] = 0xFF;
+        gap[0x20B2] = 0;
+        gap[0x20B3] = 1;
+        File.WriteAllBytes(play["dlc/pack2"], gap);
         Assert.Equal(0, play.Run("--setup-dlc", play["dlc"]));
         Assert.Equal("fighter", File.ReadAllText(Dlc(play, "userdata", "pack1")));
+        Assert.Equal("in a folder", File.ReadAllText(Dlc(play, "userdata", "pack2/data")));
         var log = File.ReadAllText(play["setup-cli-log.txt"]);
         Assert.Contains("other: skipped, a package of another game (title id 4D5307E6)", log);
         Assert.Contains("readme.txt: skipped, not an STFS package", log);
-        Assert.Contains("1 DLC package unpacked", log);
+        Assert.Contains("2 DLC packages unpacked", log);
         Assert.Single(Directory.GetDirectories(play["userdata/0000000000000000"]));
     }
 

@@ -166,7 +166,7 @@ public static class Dlss5
             var tpl = File.ReadAllText(Path.Combine(Templates, "ReShade.template.ini"))
                 .Replace("@DLSS5@", Dir)
                 .Replace("@SHOWFPS@", c.Dlss5ShowFps ? "1" : "0");
-            File.WriteAllText(dst, tpl, System.Text.Encoding.ASCII);
+            File.WriteAllText(dst, tpl, new System.Text.UTF8Encoding(false));
             return;
         }
         var ini = Ini.Load(dst);
@@ -452,7 +452,7 @@ public static class Dlss5
         }
 
         // Shader files that were not in a Shaders folder are picked up by name.
-        foreach (var f in new[] { "DLSS5_Feed.fx", "ReShade.fxh", "ReShadeUI.fxh", "DrawText.fxh" })
+        foreach (var f in new[] { "DLSS5_Feed.fx", "lumenite_Kernel.fx", "ReShade.fxh", "ReShadeUI.fxh", "DrawText.fxh" })
         {
             var dst = Path.Combine(Dir, @"shaders\Shaders", f);
             if (!File.Exists(dst)) place(pick(new[] { f }), @"shaders\Shaders\" + f);

@@ -225,6 +225,7 @@ public class MusicTab : ILauncherTab
 
     void Refill(string? keep = null)
     {
+        var narrow = keep == null;                               // a search or the filter: the fighter shown is not reloaded
         keep ??= Selected?.F.Name; // a row is never put back under another fighter than the one it was
         loading = true;
         var q = search.Text.Trim();
@@ -241,7 +242,7 @@ public class MusicTab : ILauncherTab
         if (at >= 0) list.SelectedIndex = at;
         loading = false;
         listNote.Text = "";
-        ShowSelected();
+        if (!narrow || keep == null || Selected?.F.Name != keep) ShowSelected(); // else their unsaved song and its playback stay
     }
 
     void ShowSelected()
@@ -374,9 +375,9 @@ public class MusicTab : ILauncherTab
             StopPlayer();
             dropVersion++;                                       // a drag's read in flight is about the window, not this
             var src = Music.OpenStream(srcPath, 0, out var owner);
+            playOwner = owner;                                   // before Init: a failed one is closed by StopPlayer
             var w = new WaveOutEvent();
             w.Init(src);
-            playOwner = owner;
             bytesPerSec = src.WaveFormat.AverageBytesPerSecond;
             playOffset = 0; // no cut, no fade: the player reads the file
             w.PlaybackStopped += (_, _) => { if (player == w) { StopPlayer(); UpdateButtons(); } };
