@@ -8,7 +8,7 @@ using System.Runtime.InteropServices;
 /// </summary>
 public static class Gpu
 {
-    /// <summary> The TOML table the adapter options live under. </summary>
+    /// <summary> The ufc3.toml key of the chosen adapter. </summary>
     public const string TomlKey = "ufc3_native_adapter";
 
     private const uint FlagRemote = 1;

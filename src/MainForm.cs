@@ -13,7 +13,7 @@ class MainForm : Form
     public MainForm(bool updated = false, bool preview = false)
     {
         this.preview = preview;
-        Text = "Undisputed Ultimate Edition - Launcher 1.1.10";
+        Text = "Undisputed Ultimate Edition - Launcher " + AppVersion.Launcher;
         AutoScaleMode = AutoScaleMode.None;
         Theme.DarkWindow(this);
         ClientSize = new Size(Theme.S(940), Theme.S(680));
@@ -23,9 +23,9 @@ class MainForm : Form
         var play = new PlayTab();
         var setup = new SetupTab();
         tabs.AddRange(new ILauncherTab[] { play, setup, new SettingsTab(), new MusicTab(), new ModPackTab(), new Dlss5Tab() });
-        play.UpdateFound += r => Text = "Undisputed Ultimate Edition - Launcher 1.1.10" +
+        play.UpdateFound += r => Text = "Undisputed Ultimate Edition - Launcher " + AppVersion.Launcher +
                                         "  (update available: v" + r.Version + ", see Play)";
-        play.Updated += () => Text = "Undisputed Ultimate Edition - Launcher 1.1.10";
+        play.Updated += () => Text = "Undisputed Ultimate Edition - Launcher " + AppVersion.Launcher;
         foreach (var t in tabs) tc.Add(t.Title, Glyph(t.Title), t.View, t is not PlayTab);
         tc.SelectedIndexChanged += (_, _) => tabs[tc.SelectedIndex].OnShown();
         Controls.Add(tc);

@@ -134,8 +134,8 @@ public static class ModPack
         if (man.Files > 0 && man.Files != r.Entries.Count)
             throw new InvalidDataException(
                 $"The pack should hold {man.Files} files but has {r.Entries.Count}: the download is incomplete or damaged.");
-        if (man.RequiresLauncher is not "" and var fixedLauncher && AppVersion.Newer(fixedLauncher, "1.1.10"))
-            r.Warnings.Add($"This pack needs launcher {fixedLauncher} or newer (this is {"1.1.10"}). Some of it may not work.");
+        if (man.RequiresLauncher is not "" and var fixedLauncher && AppVersion.Newer(fixedLauncher, AppVersion.Launcher))
+            r.Warnings.Add($"This pack needs launcher {fixedLauncher} or newer (this is {AppVersion.Launcher}). Some of it may not work.");
         return r;
     }
 

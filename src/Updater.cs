@@ -46,7 +46,7 @@ public static class Updater
     static HttpClient Http(TimeSpan timeout)
     {
         var h = new HttpClient { Timeout = timeout };
-        h.DefaultRequestHeaders.UserAgent.ParseAdd("UFC3-Launcher/1.1.10");
+        h.DefaultRequestHeaders.UserAgent.ParseAdd("UFC3-Launcher/" + AppVersion.Launcher);
         return h;
     }
 
@@ -280,7 +280,7 @@ public static class Updater
     /** `UFC3 Launcher.exe --update [--check-only|--force|--zip Z --tag T --sha S] [--keep-download]` */
     public static int Cli(string[] args)
     {
-        var log = new List<string> { $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {string.Join(' ', args)} (installed v{AppVersion.Installed}, launcher v1.1.10)" };
+        var log = new List<string> { $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {string.Join(' ', args)} (installed v{AppVersion.Installed}, launcher v{AppVersion.Launcher})" };
         int ec = 0;
         try
         {

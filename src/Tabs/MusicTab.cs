@@ -327,7 +327,7 @@ public class MusicTab : ILauncherTab
         var key = (srcPath, startSec, pct);
         if (clipCache != null && clipKey == key) return clipCache;
         var path = srcPath!;
-        var clip = await Task.Run(() => Music.Decode(path, startSec, pct, 35));
+        var clip = await Task.Run(() => Music.Decode(path, startSec, pct, Music.SaveSeconds));
         clipCache = clip;
         clipKey = key;
         return clip;
@@ -350,7 +350,7 @@ public class MusicTab : ILauncherTab
             if (clip == null || ver != dropVersion) return;      // they dragged on while it was read
             StopPlayer();
             var w = new WaveOutEvent();
-            var q = new SampleToWaveProvider16(new Music.ClipProvider(clip, 35));
+            var q = new SampleToWaveProvider16(new Music.ClipProvider(clip, Music.SaveSeconds));
             w.Init(q);
             bytesPerSec = q.WaveFormat.AverageBytesPerSecond;
             playOffset = startSec; // a drop's file reads from the drop; the window is in the whole song

@@ -64,7 +64,7 @@ public class SettingsTab : ILauncherTab
         {
             if (loading || gpu.SelectedIndex < 0) return;
             string v = gpuValues[gpu.SelectedIndex];
-            Write(t => t.SetStr("ufc3_native_adapter", v));
+            Write(t => t.SetStr(Gpu.TomlKey, v));
         };
         col.Controls.Add(Row("Graphics card", gpu));
         Label gHint = Ui.Text("Native renderer only. Automatic picks the dedicated (high-performance) graphics card on laptops that " +
@@ -157,7 +157,7 @@ public class SettingsTab : ILauncherTab
 
     private void LoadGpus(Toml t)
     {
-        string sel = t.GetStr("ufc3_native_adapter", "");
+        string sel = t.GetStr(Gpu.TomlKey, "");
         gpu.Items.Clear();
         gpuValues.Clear();
         gpu.Items.Add("Automatic (default)");
