@@ -71,13 +71,13 @@ public static class Dlss5
     public static async System.Threading.Tasks.Task<List<string>> DownloadAddon(
         IProgress<double>? progress, CancellationToken ct)
     {
-        var rel = await Updater.FetchLatest(ct);
-        var asset = rel.Dlss5Addon
-            ?? throw new InvalidDataException($"Release {rel.Tag} has no DLSS 5 add-on zip. Use the release page.");
+        var release = await Updater.FetchLatest(ct);
+        var asset = release.Dlss5Addon
+            ?? throw new InvalidDataException($"Release {release.Tag} has no DLSS 5 add-on zip. Use the release page.");
         var zip = await Updater.Download(asset, progress, ct);
         var log = InstallAddon(zip);
         Updater.CleanDownloads();
-        log.Insert(0, $"{asset.Name} from {rel.Tag}, SHA-256 ok");
+        log.Insert(0, $"{asset.Name} from {release.Tag}, SHA-256 ok");
         return log;
     }
 
@@ -424,31 +424,31 @@ public static class Dlss5
                             StringComparison.OrdinalIgnoreCase)))
                 continue;
             var name = Path.GetFileName(dir.TrimEnd('\\'));
-            var d0 = name.Equals("OptiScaler", StringComparison.OrdinalIgnoreCase)
+            var relDir = name.Equals("OptiScaler", StringComparison.OrdinalIgnoreCase)
                      || File.Exists(Path.Combine(dir, "amd_fidelityfx_loader_dx12.dll"))
                      || File.Exists(Path.Combine(dir, "libxess.dll"))
                 ? @"host64\OptiScaler"
                 : name.Equals("Shaders", StringComparison.OrdinalIgnoreCase)
                     ? @"shaders\Shaders"
                     : name.Equals("Textures", StringComparison.OrdinalIgnoreCase) ? @"shaders\Textures" : null;
-            if (d0 == null) continue;
-            var dst0 = Path.Combine(Dir, d0);
-            if (same(dir, dst0)) continue;
+            if (relDir == null) continue;
+            var dstDir = Path.Combine(Dir, relDir);
+            if (same(dir, dstDir)) continue;
             int n = 0;
             foreach (var f in Directory.EnumerateFiles(dir, "*", SearchOption.AllDirectories))
             {
                 if (f.EndsWith(".log", StringComparison.OrdinalIgnoreCase)) continue;
                 // Of the .fx files only DLSS5_Feed.fx and lumenite_Kernel.fx are installed.
-                if (d0 == @"shaders\Shaders" && f.EndsWith(".fx", StringComparison.OrdinalIgnoreCase)
+                if (relDir == @"shaders\Shaders" && f.EndsWith(".fx", StringComparison.OrdinalIgnoreCase)
                     && !new[] { "DLSS5_Feed.fx", "lumenite_Kernel.fx" }.Contains(Path.GetFileName(f),
                         StringComparer.OrdinalIgnoreCase))
                     continue;
-                var dst = Path.Combine(dst0, Path.GetRelativePath(dir, f));
+                var dst = Path.Combine(dstDir, Path.GetRelativePath(dir, f));
                 if (same(f, dst)) continue;
                 Put(f, dst);
                 n++;
             }
-            if (n > 0) log.Add($"  {d0}\\ ({n} files)  <- {Path.GetRelativePath(src, dir)}");
+            if (n > 0) log.Add($"  {relDir}\\ ({n} files)  <- {Path.GetRelativePath(src, dir)}");
         }
 
         // Shader files that were not in a Shaders folder are picked up by name.
@@ -472,19 +472,19 @@ public static class Dlss5
     {
         var log = new System.Text.StringBuilder(
             $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} --dlss5-setup {src}{Environment.NewLine}");
-        int cli;
+        int code;
         try
         {
             foreach (var line in Setup(src)) log.AppendLine(line);
-            cli = IsSetUp ? 0 : 1;
+            code = IsSetUp ? 0 : 1;
         }
         catch (Exception ex)
         {
             log.AppendLine("ERROR: " + ex.Message);
-            cli = 1;
+            code = 1;
         }
         File.AppendAllText(Path.Combine(Paths.Root, "dlss5-cli-log.txt"), log.ToString());
-        return cli;
+        return code;
     }
 
     private static readonly string[] Needed =

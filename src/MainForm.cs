@@ -7,7 +7,7 @@ namespace UFC3Launcher;
 class MainForm : Form
 {
     readonly List<ILauncherTab> tabs = new();
-    readonly NavHost tc = new();
+    readonly NavHost nav = new();
     readonly bool preview;
 
     public MainForm(bool updated = false, bool preview = false)
@@ -26,15 +26,15 @@ class MainForm : Form
         play.UpdateFound += r => Text = "Undisputed Ultimate Edition - Launcher " + AppVersion.Launcher +
                                         "  (update available: v" + r.Version + ", see Play)";
         play.Updated += () => Text = "Undisputed Ultimate Edition - Launcher " + AppVersion.Launcher;
-        foreach (var t in tabs) tc.Add(t.Title, Glyph(t.Title), t.View, t is not PlayTab);
-        tc.SelectedIndexChanged += (_, _) => tabs[tc.SelectedIndex].OnShown();
-        Controls.Add(tc);
+        foreach (var t in tabs) nav.Add(t.Title, Glyph(t.Title), t.View, t is not PlayTab);
+        nav.SelectedIndexChanged += (_, _) => tabs[nav.SelectedIndex].OnShown();
+        Controls.Add(nav);
         Theme.DarkScroll(this);
 
         Shown += (_, _) =>
         {
             if (preview) return;             // a render preview must not launch anything
-            tc.SelectedIndex = Paths.AssetsReady ? 0 : tabs.IndexOf(setup);
+            nav.SelectedIndex = Paths.AssetsReady ? 0 : tabs.IndexOf(setup);
             if (updated)
                 DarkBox.Show("Updated to v" + AppVersion.Installed + ". The replaced files are in the update-backups folder.",
                     "Undisputed Launcher");
@@ -55,15 +55,15 @@ class MainForm : Form
         _ => "\uE8A5",
     };
 
-    internal NavHost Nav => tc;
+    internal NavHost Nav => nav;
     internal IReadOnlyList<ILauncherTab> Tabs => tabs;
 
     protected override bool ShowWithoutActivation => preview;
 
     protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
     {
-        if (keyData == (Keys.Control | Keys.Tab)) { tc.Next(+1); return true; }
-        if (keyData == (Keys.Control | Keys.Shift | Keys.Tab)) { tc.Next(-1); return true; }
+        if (keyData == (Keys.Control | Keys.Tab)) { nav.Next(+1); return true; }
+        if (keyData == (Keys.Control | Keys.Shift | Keys.Tab)) { nav.Next(-1); return true; }
         return base.ProcessCmdKey(ref msg, keyData);
     }
 }

@@ -108,12 +108,12 @@ public static class ModPack
     /// <summary> Reads and validates the pack: every entry inside mods\, manifest readable. </summary>
     public static Checked Check(ZipArchive zip)
     {
-        var mem = zip.GetEntry("modpack.json")
+        var manifestEntry = zip.GetEntry("modpack.json")
             ?? throw new InvalidDataException("This is not a UFC 3 mod pack (modpack.json is missing).");
         var r = new Checked();
         try
         {
-            using var s = mem.Open();
+            using var s = manifestEntry.Open();
             r.Info = JsonSerializer.Deserialize<Manifest>(s, Json) ?? throw new InvalidDataException("empty");
         }
         catch (Exception e) when (e is JsonException or InvalidDataException)
@@ -134,8 +134,8 @@ public static class ModPack
         if (man.Files > 0 && man.Files != r.Entries.Count)
             throw new InvalidDataException(
                 $"The pack should hold {man.Files} files but has {r.Entries.Count}: the download is incomplete or damaged.");
-        if (man.RequiresLauncher is not "" and var fixedLauncher && AppVersion.Newer(fixedLauncher, AppVersion.Launcher))
-            r.Warnings.Add($"This pack needs launcher {fixedLauncher} or newer (this is {AppVersion.Launcher}). Some of it may not work.");
+        if (man.RequiresLauncher is not "" and var required && AppVersion.Newer(required, AppVersion.Launcher))
+            r.Warnings.Add($"This pack needs launcher {required} or newer (this is {AppVersion.Launcher}). Some of it may not work.");
         return r;
     }
 
@@ -200,14 +200,14 @@ public static class ModPack
         var rec = Installed() ?? throw new InvalidOperationException("No mod pack is installed.");
         int i = 0;
         var all = rec.Files.Union(rec.Backed).ToList();   // a backed-up file whose extraction failed is in Backed only
-        foreach (var rel0 in all)
+        foreach (var recorded in all)
         {
-            progress("Removing " + rel0, all.Count == 0 ? 0 : (double)i++ / all.Count);
-            var rel = SafeRel("mods/" + rel0) ?? throw new InvalidDataException("bad record");
+            progress("Removing " + recorded, all.Count == 0 ? 0 : (double)i++ / all.Count);
+            var rel = SafeRel("mods/" + recorded) ?? throw new InvalidDataException("bad record");
             var target = Path.Combine(Paths.Mods, rel);
             if (File.Exists(target)) File.Delete(target);
-            var bak = Path.Combine(BackupDir, rel0);
-            if (rec.Backed.Contains(rel0) && File.Exists(bak))
+            var bak = Path.Combine(BackupDir, recorded);
+            if (rec.Backed.Contains(recorded) && File.Exists(bak))
                 File.Move(bak, target);
             else
                 PruneEmptyDirs(Path.GetDirectoryName(target)!);

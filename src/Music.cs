@@ -452,9 +452,9 @@ public static class Music
                 }
             long toneBytes = new FileInfo(tone).Length;
 
-            string mods = Path.Combine(dir, "music");   // its own: the user's fighter_music.toml stays untouched
-            Directory.CreateDirectory(mods);
-            string toml = TomlFile(mods);
+            string music = Path.Combine(dir, "music");   // its own: the user's fighter_music.toml stays untouched
+            Directory.CreateDirectory(music);
+            string toml = TomlFile(music);
             File.WriteAllLines(toml, new[]
             {
                 "# my own notes",
@@ -483,7 +483,7 @@ public static class Music
             Check("peaks cover the whole song", Math.Abs(peaks.Seconds - 80) < 0.1 && peaks.Max.Length >= 1598 && peaks.Max.Max() > 0.1f, $"{peaks.Seconds:0.00} s, {peaks.Max.Length} columns");
 
             string outName = SafeName("Test Fighter");
-            string outPath = Path.Combine(mods, outName);
+            string outPath = Path.Combine(music, outName);
             EncodeM4a(clip, outPath);
             double probed = DurationOf(outPath);
             Check("m4a written, duration = min(45 s, song - 5 s)", File.Exists(outPath) && Math.Abs(probed - want) < 0.3, $"{probed:0.00} s, {new FileInfo(outPath).Length / 1024} KB");
@@ -505,7 +505,7 @@ public static class Music
             Check("start and loudness remembered", e1.Start == 6 && e1.Loudness == 90 && e1.Source == tone);
 
             string? removed = RemoveEntry(toml, "Test Fighter");
-            if (removed != null) File.Delete(Path.Combine(mods, removed));
+            if (removed != null) File.Delete(Path.Combine(music, removed));
             m = Parse(ReadLines(toml));
             Check("remove: entry and m4a gone, rest kept", !m.Tracks.ContainsKey(7) && !File.Exists(outPath) && m.Tracks.GetValueOrDefault(5) == "hand.mp3" && m.Tracks[22] == "spider.mp3");
             Check("original still there after remove", File.Exists(tone));
@@ -521,9 +521,9 @@ public static class Music
                 var stp = roster.FirstOrDefault(r => r.Name.Contains("St-Pierre", StringComparison.OrdinalIgnoreCase));
                 if (stp != null) log.Add("INFO " + stp.Name + ": ids " + string.Join(',', stp.Ids));
 
-                string fs = Path.Combine(Paths.UserData, "0000000000000000", "5451087D", "00000002");
-                var dlcIds = Directory.Exists(fs)
-                    ? Directory.GetFiles(fs, "PlayerParamDLC*.bin", SearchOption.AllDirectories)
+                string dlcDir = Path.Combine(Paths.UserData, "0000000000000000", "5451087D", "00000002");
+                var dlcIds = Directory.Exists(dlcDir)
+                    ? Directory.GetFiles(dlcDir, "PlayerParamDLC*.bin", SearchOption.AllDirectories)
                         .Select(f => { string n = Path.GetFileNameWithoutExtension(f)[14..]; return int.TryParse(n, out int v) ? v : -1; })
                         .Where(n => n > 0).Distinct().OrderBy(n => n).ToList()
                     : new List<int>();

@@ -141,11 +141,11 @@ public class Stfs : IDisposable
         var root = Path.GetFullPath(dest);
         int files = 0;
         long bytes = 0;
-        for (int I = 0; I < ents.Count; I++)
+        for (int i = 0; i < ents.Count; i++)
         {
             ct.ThrowIfCancellationRequested();
-            if (ents[I] is not { } e) continue;
-            var target = Path.GetFullPath(Path.Combine(root, Rel(I)));
+            if (ents[i] is not { } e) continue;
+            var target = Path.GetFullPath(Path.Combine(root, Rel(i)));
             if (!target.StartsWith(root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar))
                 throw new InvalidDataException("unsafe path in package");
             if (e.IsDir)

@@ -296,15 +296,15 @@ public static class Updater
             }
             else
             {
-                var rel = FetchLatest().GetAwaiter().GetResult();
-                log.Add($"latest {rel.Tag} '{rel.Name}', game zip {rel.Game?.Name} {rel.Game?.Sha256}, add-on {rel.Dlss5Addon?.Name}");
-                log.Add(rel.IsNewer ? "Update available v" + rel.Version : "Up to date");
-                if (!args.Contains("--check-only") && (rel.IsNewer || args.Contains("--force")))
+                var release = FetchLatest().GetAwaiter().GetResult();
+                log.Add($"latest {release.Tag} '{release.Name}', game zip {release.Game?.Name} {release.Game?.Sha256}, add-on {release.Dlss5Addon?.Name}");
+                log.Add(release.IsNewer ? "Update available v" + release.Version : "Up to date");
+                if (!args.Contains("--check-only") && (release.IsNewer || args.Contains("--force")))
                 {
-                    zipPath = Download(rel.Game ?? throw new InvalidDataException("release has no game zip"), null, CancellationToken.None)
+                    zipPath = Download(release.Game ?? throw new InvalidDataException("release has no game zip"), null, CancellationToken.None)
                         .GetAwaiter().GetResult();
                     log.Add("downloaded + SHA-256 ok: " + zipPath);
-                    tag = rel.Tag;
+                    tag = release.Tag;
                 }
             }
             if (zipPath != null && tag != null)

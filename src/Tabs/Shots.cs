@@ -56,7 +56,7 @@ static class Shots {
     static ScrollableControl? Scroller(Control view) => new Control[] { view }.Concat(All(view))
         .OfType<ScrollableControl>().FirstOrDefault(s => s.AutoScroll && s.Visible && s.VerticalScroll.Visible);
 
-    static int n;
+    static int shotNumber;
 
     // The first window in a process is not composited that well by PrintWindow: it shows the top-
     // left badge (Music) a little brighter, even through this forced-non-minimised path. Every
@@ -115,7 +115,7 @@ static class Shots {
         // tab.
         Capture(form, Path.Combine(Path.GetTempPath(), "ufc3-shot-warmup.png"));
         await Settle(1000);
-        string ShotFile(string name) => Path.Combine(dir, $"{pct}-{++n:00}-{name}.png");
+        string ShotFile(string name) => Path.Combine(dir, $"{pct}-{++shotNumber:00}-{name}.png");
 
         // Each tab, then the same view again scrolled to its end: PageHero's badge takes
         // its colour from the scroll position, so that is a real extra state to document.
