@@ -33,7 +33,7 @@ public static class Dlss5
     public static List<string> InstallAddon(string zipPath)
     {
         var log = new List<string>();
-        using var zip = System.IO.Compression.ZipFile.OpenRead(zipPath);
+        using var zip = ZipFile.OpenRead(zipPath);
         var anchor = zip.Entries.FirstOrDefault(e =>
                 e.FullName.Replace('\\', '/').EndsWith("dlss5/align-dlss5-panel.ps1", StringComparison.OrdinalIgnoreCase))
             ?? throw new InvalidDataException("Not the DLSS 5 add-on zip (no dlss5/align-dlss5-panel.ps1).");
@@ -68,7 +68,7 @@ public static class Dlss5
     }
 
     /// <summary>Downloads the add-on from the latest release, installs it, then empties the download folder.</summary>
-    public static async System.Threading.Tasks.Task<List<string>> DownloadAddon(
+    public static async Task<List<string>> DownloadAddon(
         IProgress<double>? progress, CancellationToken ct)
     {
         var release = await Updater.FetchLatest(ct);

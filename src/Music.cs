@@ -269,7 +269,7 @@ public static class Music
             if (multi) // multi-line fighters = [ ... ]
             {
                 joined.Append(' ').Append(line);
-                if (line.Contains(']') && (multi = false) == false) ids = Ints(joined.ToString());
+                if (line.Contains(']')) { multi = false; ids = Ints(joined.ToString()); }
                 continue;
             }
             if (line.Length == 0) continue;
@@ -427,7 +427,7 @@ public static class Music
         return true;
     }
 
-    // ---- self test: --music-test ----
+    // ---- self test: --music-selftest ----
     public static int SelfTest()
     {
         var log = new List<string>();

@@ -14,7 +14,7 @@ static class Program
         var shotSig = shot < 0 || shot + 2 >= args.Length || !int.TryParse(args[shot + 2], out var s) ? (int?)null : s;
         Theme.Init(shotSig);
         if (shot >= 0 && shot + 1 < args.Length)
-            Environment.Exit(Tabs.Shots.Run(args[shot + 1], shotSig ?? 100));
+            Environment.Exit(Shots.Run(args[shot + 1], shotSig ?? 100));
 
         if (args.Contains("--setup-iso") || args.Contains("--setup-dlc") || args.Contains("--shader-cache"))
             Environment.Exit(SetupCli(args));
@@ -25,7 +25,7 @@ static class Program
         {
             // every replaceable song bank in the roster, sorted by fighter
             var fighters = Roster.Load(Paths.Assets, Paths.Mods)
-                .SelectMany(Tabs.MusicTab.Slots)
+                .SelectMany(MusicTab.Slots)
                 .OrderBy(f => f.Name, StringComparer.OrdinalIgnoreCase)
                 .Select(f => f.Name + "\t" + string.Join(",", f.Ids));
             File.WriteAllLines(Path.Combine(Paths.Root, "music-slots.txt"), fighters);

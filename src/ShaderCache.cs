@@ -234,7 +234,7 @@ public static class ShaderCache
             _ => $"{ToolName} stopped unexpectedly (exit code {code}).",
         };
         var error = err.FirstOrDefault(l => l.Contains(": error: ", StringComparison.Ordinal));
-        return error is null ? what : what + "\n" + error[(error.IndexOf(": error: ", StringComparison.Ordinal) + 2 + "error: ".Length)..];
+        return error is null ? what : what + "\n" + error[(error.IndexOf(": error: ", StringComparison.Ordinal) + ": error: ".Length)..];
     }
 
     public sealed record Result(bool Ok, string Message);

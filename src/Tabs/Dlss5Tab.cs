@@ -118,8 +118,7 @@ public class Dlss5Tab : ILauncherTab
                 Margin = new Padding(0, Theme.S(4), Theme.S(8), Theme.S(4)),
                 BackColor = Theme.Surface, ForeColor = Theme.Ink,
             };
-            var cur = s;
-            n.ValueChanged += (_, _) => { if (!loading) Save(() => Dlss5Look.Set(cur, n.Value)); };
+            n.ValueChanged += (_, _) => { if (!loading) Save(() => Dlss5Look.Set(s, n.Value)); };
             sliders.Add((s, n));
             lookBox.Controls.Add(Row(s.Label + ":", n, s.Help));
         }
