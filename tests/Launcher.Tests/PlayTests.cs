@@ -148,7 +148,8 @@ public class PlayWindowTests : WindowTest, IDisposable
     void Play(string text = "Play")
     {
         Find<Button>(Show<PlayTab>().View, text).PerformClick();
-        Assert.True(Until(() => Form!.IsDisposed && File.Exists(GameLog)));
+        // the log is there a moment before its line is: wait for the line
+        Assert.True(Until(() => Form!.IsDisposed && new FileInfo(GameLog) is { Exists: true, Length: > 0 }));
     }
 
     [Fact]
